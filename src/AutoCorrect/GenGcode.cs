@@ -92,21 +92,22 @@ namespace AutoCorrect
                 // Every row uses the Y of its first point, so all dashes in row i share one Y even
                 // if later points in the row differ.
                 float y = pt[i, 0].Y;
+                bool first = true;
                 for (int j = 0; j < pt.GetLength(1); ++j)
                 {
                     float x = pt[i, j].X;
 
                     if (equal(pt[i, j], seed)) continue;
 
-                    // Y is emitted only on the first dash of a row; later dashes rely on the modal
-                    // Y. If the first point of a row is skipped as the seed, the row's Y is never
-                    // sent and that row's dashes stay at the previous Y.
-                    if (j == 0)
+                    // Y is emitted only on the first dash written in a row, which may follow a
+                    // skipped seed; later dashes rely on the modal Y.
+                    if (first)
                         gcode += String.Format("G1 X{0:0.0000} Y{1:0.0000} S0\n", x - 0.5f, y);
                     else
                         gcode += String.Format("G1 X{0:0.0000} S0\n", x - 0.5f);
 
                     gcode += String.Format("G1 X{0:0.0000} S{1}\n", x + 0.5f, S);
+                    first = false;
                 }
             }
 

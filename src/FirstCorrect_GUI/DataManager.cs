@@ -155,9 +155,7 @@ namespace FirstCorrect_GUI
         {
             try
             {
-                // OpenOrCreate does not truncate, so if the new content is shorter than an
-                // existing file, old trailing bytes remain.
-                using (var fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write))
+                using (var fs = new FileStream(filename, FileMode.Create, FileAccess.Write))
                 using (var bw = new BinaryWriter(fs))
                 {
                     int data_num = m_data.Count;
@@ -217,10 +215,9 @@ namespace FirstCorrect_GUI
                 using (var br = new BinaryReader(fs))
                 {
                     int data_num = br.ReadInt32();
-                    // Unlike read_one_calib, this does not update map_w/map_h. Previews after a
-                    // load use whatever size was read last.
-                    int grid_w = br.ReadInt32();
-                    int grid_h = br.ReadInt32();
+                    // Like read_one_calib, this sets map_w/map_h to the file's grid size.
+                    int grid_w = map_w = br.ReadInt32();
+                    int grid_h = map_h = br.ReadInt32();
 
                     for (int k = 0; k < data_num; ++k)
                     {
