@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace AutoCorrect
@@ -102,11 +103,11 @@ namespace AutoCorrect
                     // Y is emitted only on the first dash written in a row, which may follow a
                     // skipped seed; later dashes rely on the modal Y.
                     if (first)
-                        gcode += String.Format("G1 X{0:0.0000} Y{1:0.0000} S0\n", x - 0.5f, y);
+                        gcode += String.Format(CultureInfo.InvariantCulture, "G1 X{0:0.0000} Y{1:0.0000} S0\n", x - 0.5f, y);
                     else
-                        gcode += String.Format("G1 X{0:0.0000} S0\n", x - 0.5f);
+                        gcode += String.Format(CultureInfo.InvariantCulture, "G1 X{0:0.0000} S0\n", x - 0.5f);
 
-                    gcode += String.Format("G1 X{0:0.0000} S{1}\n", x + 0.5f, S);
+                    gcode += String.Format(CultureInfo.InvariantCulture, "G1 X{0:0.0000} S{1}\n", x + 0.5f, S);
                     first = false;
                 }
             }
@@ -131,7 +132,7 @@ namespace AutoCorrect
                 float x = seed.X + r * (float)Math.Cos(t);
                 float y = seed.Y + r * (float)Math.Sin(t);
 
-                gcode += String.Format("G1 X{0:0.0000} Y{1:0.0000} F{2:0} S{3:0}\n", x, y, F, S);
+                gcode += String.Format(CultureInfo.InvariantCulture, "G1 X{0:0.0000} Y{1:0.0000} F{2:0} S{3:0}\n", x, y, F, S);
             }
 
             return gcode;
@@ -158,9 +159,9 @@ namespace AutoCorrect
                     float y = Math.Max(1, Math.Min(299, path[i][j].Y));
 
                     if (j == 0)
-                        gcode += String.Format("G0 X{0:0.000} Y{1:0.000}\n", x, y);
+                        gcode += String.Format(CultureInfo.InvariantCulture, "G0 X{0:0.000} Y{1:0.000}\n", x, y);
                     else
-                        gcode += String.Format("G1 X{0:0.000} Y{1:0.000}\n", x, y);
+                        gcode += String.Format(CultureInfo.InvariantCulture, "G1 X{0:0.000} Y{1:0.000}\n", x, y);
                 }
             }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -30,7 +31,7 @@ namespace FirstCorrect_GUI
             {
                 for (int i = 0; i < w; i++)
                 {
-                    str += string.Format("[{0:0.00},{1:0.00}]", fit[i, j].X, fit[i, j].Y);
+                    str += string.Format(CultureInfo.InvariantCulture, "[{0:0.00},{1:0.00}]", fit[i, j].X, fit[i, j].Y);
                 }
             }
             return str;
@@ -92,7 +93,7 @@ namespace FirstCorrect_GUI
         {
             OneCalib data = new OneCalib();
             data.thick = thick;
-            read_one_calib(one_calib_file, ref data.map, ref data.fit);
+            if (!read_one_calib(one_calib_file, ref data.map, ref data.fit)) return;
 
             Bitmap bm = new Bitmap(src_png);
             data.bm = new Bitmap(bm);
@@ -313,7 +314,7 @@ namespace FirstCorrect_GUI
             json.Add(new JProperty("image_dst_h", 1200));
             json.Add(new JProperty("grid_num_w", 51));
             json.Add(new JProperty("grid_num_h", 31));
-            json.Add(new JProperty("thick_num", 1));
+            json.Add(new JProperty("thick_num", m_data.Count));
 
             for (int i = 0; i < m_data.Count; ++i)
             {
@@ -341,7 +342,7 @@ namespace FirstCorrect_GUI
             json.Add(new JProperty("image_dst_h", 2000));
             json.Add(new JProperty("grid_num_w", 15));
             json.Add(new JProperty("grid_num_h", 11));
-            json.Add(new JProperty("thick_num", 1));
+            json.Add(new JProperty("thick_num", m_data.Count));
 
             for (int i = 0; i < m_data.Count; ++i)
             {

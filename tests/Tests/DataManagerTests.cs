@@ -162,12 +162,16 @@ namespace Tests
 
             Assert.Equal(51, (int)global["grid_num_w"]);
             Assert.Equal(15, (int)local["grid_num_w"]);
+            Assert.Equal(2, (int)global["thick_num"]);
+            Assert.Equal(2, (int)local["thick_num"]);
             Assert.Equal(2.0f, (float)local["thick1"]);
             string fit = (string)global["data0"];
             Assert.StartsWith("[30.00,30.00][50.00,30.00][70.00,30.00][90.00,30.00][110.00,30.00][30.00,50.00]", fit);
             Assert.Equal(20, fit.Count(c => c == '['));
             Assert.Equal(fit, (string)local["data1"]);
             Assert.Null(global["data2"]);
+            var comma = GenGcodeTests.in_comma_culture(() => { var json = new JObject(); data.write_global_calib_json(ref json); return json; });
+            Assert.Equal(fit, (string)comma["data0"]);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using AutoCorrect;
 using Xunit;
@@ -10,6 +12,17 @@ namespace Tests
         static string[] lines(string gcode)
         {
             return gcode.Split('\n');
+        }
+
+        /// <summary>
+        /// Runs make under a culture that writes decimals with a comma.
+        /// </summary>
+        internal static T in_comma_culture<T>(Func<T> make)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { return make(); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
@@ -36,6 +49,7 @@ namespace Tests
             Assert.Equal(64, circle.Length);
             Assert.Equal("G1 X10.5000 Y5.0000 F3000 S800", circle[0]);
             Assert.Equal(new[] { "M6 P1", "M31 Z21", "" }, gcode.Skip(gcode.Length - 3));
+            Assert.Equal(gcode, lines(in_comma_culture(() => GenGcode.generate_map_gcode("20", "3000", "800", pt, new Point(10, 5)))));
         }
 
         [Fact]
@@ -65,6 +79,7 @@ namespace Tests
                 "G0 X10.000 Y20.000", "G1 X499.000 Y1.000",
                 "G0 X30.000 Y40.000", "G1 X1.000 Y299.000", "G1 X50.000 Y60.000", "M4 S0",
             }, gcode.Skip(start).Take(6));
+            Assert.Equal(gcode, lines(in_comma_culture(() => GenGcode.generate_gcode(path, "20", "3000", "800"))));
         }
     }
 }
