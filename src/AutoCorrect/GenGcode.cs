@@ -58,7 +58,7 @@ namespace AutoCorrect
 
         private static string gcode_tail()
         {
-            string gcode = String.Format("M4 S0\n");
+            string gcode = "M4 S0\n";
             gcode += "(engrave end)\n";
             gcode += "M4 S0\n";
             gcode += "G4 P0.1\n";
@@ -86,7 +86,7 @@ namespace AutoCorrect
         /// </summary>
         private static string gcode_scan(string F, string S, PointF[,] pt, Point seed)
         {
-            string gcode = String.Format("\n");
+            string gcode = "\n";
             
             for (int i = 0; i < pt.GetLength(0); ++i)
             {
